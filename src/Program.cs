@@ -14,3 +14,13 @@ internal static class Program
         Application.Run(new MainForm(AppSettings.Load(), StartOptions.Parse(args)));
     }
 }
+
+/// <summary>What .NET 6 and later generate for Windows Forms, in the parts .NET Framework has.</summary>
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+    }
+}

@@ -21,7 +21,7 @@ public sealed class AppSettings {
 	/// <summary>The character set to decode with. UTF-8 falls back to CP437
 	/// on bytes that do not decode.</summary>
 	public Encoding GetEncoding() => CharacterSet == "Latin-1"
-		? Encoding.Latin1
+		? Encoding.GetEncoding(28591)
 		: Encoding.GetEncoding(65001, EncoderFallback.ReplacementFallback, new Cp437Fallback());
 
 	private static string FilePath =>

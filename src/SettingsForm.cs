@@ -301,7 +301,7 @@ public sealed class SettingsPage : FlowLayoutPanel
         combo.Items.AddRange(choices);
         // Clamped so that an out-of-range index cannot throw; with no choices the upper bound
         // becomes -1.
-        combo.SelectedIndex = Math.Clamp(index, 0, choices.Length - 1);
+        combo.SelectedIndex = Math.Max(0, Math.Min(index, choices.Length - 1));
         // Remembers the selection so that reselecting the same item neither calls set nor turns on
         // Apply.
         var last = combo.SelectedIndex;

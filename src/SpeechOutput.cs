@@ -72,6 +72,30 @@ internal sealed class JawsOutput : ISpeechOutput
     }
 }
 
+/// <summary>Loads a DLL and finds its exports, over kernel32, for .NET Framework.</summary>
+internal static class NativeLibrary
+{
+    [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern IntPtr LoadLibrary(string path);
+
+    [DllImport("kernel32", CharSet = CharSet.Ansi, ExactSpelling = true)]
+    private static extern IntPtr GetProcAddress(IntPtr module, string name);
+
+    /// <summary>False when the DLL does not load, also where there is no kernel32 (Mono on Linux).</summary>
+    public static bool TryLoad(string path, out IntPtr handle)
+    {
+        try { handle = LoadLibrary(path); }
+        catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { handle = IntPtr.Zero; }
+        return handle != IntPtr.Zero;
+    }
+
+    public static IntPtr GetExport(IntPtr handle, string name)
+    {
+        var address = GetProcAddress(handle, name);
+        return address != IntPtr.Zero ? address : throw new EntryPointNotFoundException(name);
+    }
+}
+
 internal sealed class NvdaOutput : ISpeechOutput
 {
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
@@ -145,7 +169,9 @@ internal sealed class UiaOutput : ISpeechOutput
         try
         {
             // Reports whether the notification was raised; false makes the Speaker fall back.
-            return host.AccessibilityObject.RaiseAutomationNotification(
+            // A local function, so a runtime without the Automation types fails inside this try.
+            return Raise();
+            bool Raise() => host.AccessibilityObject.RaiseAutomationNotification(
                 System.Windows.Forms.Automation.AutomationNotificationKind.Other,
                 interrupt
                     ? System.Windows.Forms.Automation.AutomationNotificationProcessing.ImportantMostRecent
@@ -179,7 +205,7 @@ internal sealed class SapiOutput : ISpeechOutput
     public void SetRate(int newRate)
     {
         // Kept within -10 to 10, the range SAPI accepts for Rate.
-        rate = Math.Clamp(newRate, -10, 10);
+        rate = Math.Max(-10, Math.Min(newRate, 10));
         try { if (voice != null) type!.InvokeMember("Rate", BindingFlags.SetProperty, null, voice, new object[] { rate }); }
         catch { voice = null; }
     }
