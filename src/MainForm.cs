@@ -44,8 +44,9 @@ public sealed class MainForm : Form
         ActiveControl = command;
 
         command.KeyPress += (_, e) => e.Handled = Typed(e.KeyChar);
-        // Lines are never removed while the history is being read; leaving it catches up.
-        history.Leave += (_, _) => Trim();
+        // Lines are never removed while the history is being read; leaving it catches up. Not
+        // Leave: when Tab moves on, that comes while the history still has the focus.
+        history.LostFocus += (_, _) => Trim();
         testTimer.Tick += (_, _) =>
         {
             if (testCommands.Count == 0 || connection == null) { testTimer.Stop(); return; }
@@ -147,7 +148,8 @@ public sealed class MainForm : Form
     {
         if (history.Focused) return;
         var text = history.Text;
-        var cut = text.Length;
+        // A line break at the very end starts no line of its own.
+        var cut = text.Length - 1;
         for (var kept = 0; kept < settings.HistoryLines && cut > 0; kept++) cut = text.LastIndexOf('\n', cut - 1);
         if (cut <= 0) return;
         history.Text = text.Substring(cut + 1);
