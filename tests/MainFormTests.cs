@@ -17,6 +17,7 @@ public sealed class MainFormTests : IDisposable
     private readonly TcpListener listener = new(IPAddress.Loopback, 0);
     private readonly List<byte> received = new();
     private Socket? server;
+    private AppSettings? settings;
     private MainForm? window;
 
     static MainFormTests()
@@ -40,6 +41,7 @@ public sealed class MainFormTests : IDisposable
 
     private MainForm Open(AppSettings settings, bool accept, params string[] args)
     {
+        this.settings = settings;
         var common = new[] { "--connect", "127.0.0.1", Port.ToString(), "--speech-log", SpeechLog, "--silent" };
         window = new MainForm(settings, StartOptions.Parse(common.Concat(args).ToArray()));
         window.Show();
@@ -91,7 +93,7 @@ public sealed class MainFormTests : IDisposable
     {
         var rawLog = Path.Combine(folder, "raw.txt");
         Open(new AppSettings { ConfirmClose = false }, true, "--raw-log", rawLog, "--test-commands", "look;quit");
-        Send("\x1b[1;32mWelcome\x1b[0m\r\n==========\r\n> ");
+        Send("\x1b[1;32mWelcome to the Caf\xc3\xa9\x1b[0m\r\n==========\r\n> ");
         Pump(() => Received.Contains("look\r\n"));
         Send("You see a door.\r\n> ");
         Pump(() => Received.Contains("quit\r\n"));
@@ -99,12 +101,12 @@ public sealed class MainFormTests : IDisposable
         Pump(() => Spoken().Contains("Connection closed."));
         var spoken = Spoken();
         Assert.Contains($"Connected to 127.0.0.1 port {Port}.", spoken);
-        Assert.Contains("] Welcome | > ", spoken);
+        Assert.Contains("] Welcome to the Caf\u00e9 | > ", spoken);
         Assert.Contains("] You see a door. | > ", spoken);
         Assert.DoesNotContain("===", spoken);
         Assert.DoesNotContain("\x1b", spoken);
         Assert.Equal("look\r\nquit\r\n", Received);
-        Assert.StartsWith("\x1b[1;32mWelcome\x1b[0m\r\n==========\r\n> You see a door.", Read(rawLog));
+        Assert.StartsWith("\x1b[1;32mWelcome to the Caf\u00e9\x1b[0m\r\n==========\r\n> You see a door.", Read(rawLog));
         Assert.Equal(("127.0.0.1", Port), (AppSettings.Load().LastHost, AppSettings.Load().LastPort));
     }
 
@@ -122,22 +124,24 @@ public sealed class MainFormTests : IDisposable
     public void TellsTheServerTheWidthAndTerminalTypes(bool screenReader, int width, string mtts)
     {
         Open(new AppSettings { ConfirmClose = false, TellServerScreenReader = screenReader, ScreenWidth = width }, true);
-        // DO NAWS, DO TTYPE, DO something else, then four times SEND the terminal type.
-        Send("\xff\xfd\x1f\xff\xfd\x18\xff\xfd\x05" + string.Concat(Enumerable.Repeat("\xff\xfa\x18\x01\xff\xf0", 4)));
-        Pump(() => Received.EndsWith(mtts + "\xff\xf0" + TerminalType(mtts)));
+        // DO NAWS, DO TTYPE, DO something else, four times SEND the terminal type, then the
+        // data byte 255, which is no UTF-8 and so reads as CP437.
+        Send("\xff\xfd\x1f\xff\xfd\x18\xff\xfd\x05" + string.Concat(Enumerable.Repeat("\xff\xfa\x18\x01\xff\xf0", 4)) + "\xff\xffok");
+        Pump(() => Spoken().Contains("] \u00a0ok"));
         Assert.Equal("\xff\xfb\x1f\xff\xfa\x1f\0" + (char)width + "\0\x18\xff\xf0\xff\xfb\x18\xff\xfc\x05"
             + TerminalType("AccessibleTelnet") + TerminalType("ANSI") + TerminalType(mtts) + TerminalType(mtts), Received);
     }
 
     [Theory]
-    [InlineData("Automatic", false, "UTF-8", "caf\xc3\xa9\r\n")]
-    [InlineData("Automatic", true, "UTF-8", "x\r\n")]
-    [InlineData("Line", true, "Latin-1", "caf\xe9\r\n")]
-    [InlineData("Key", false, "Latin-1", "x\xff\xff\r\n")]
-    public void SendsALineOnEnterOrEachKeyAsItIsTyped(string mode, bool echo, string characterSet, string expected)
+    [InlineData("Automatic", "Login: \xff\xfb\x01", "UTF-8", "\xff\xfd\u0001caf\xc3\xa9\r\n")]
+    [InlineData("Automatic", "\xff\xfb\x01Login: ", "UTF-8", "\xff\xfd\u0001x\r\n")]
+    [InlineData("Line", "\xff\xfb\x01Login: ", "Latin-1", "\xff\xfd\u0001caf\xe9\r\n")]
+    [InlineData("Key", "Login: ", "Latin-1", "x\xff\xff\r\n")]
+    public void SendsALineOnEnterOrEachKeyAsItIsTyped(string mode, string greeting, string characterSet, string expected)
     {
         var opened = Open(new AppSettings { ConfirmClose = false, TypingMode = mode, CharacterSet = characterSet }, true);
-        Send((echo ? "\xff\xfb\x01" : "") + "Login: ");
+        // The server's WILL ECHO before its first text asks for each key as it is typed.
+        Send(greeting);
         Pump(() => Spoken().Contains("Login:"));
         var command = SettingsFormTests.Find<TextBox>(opened, "Command")!;
         command.Text = "caf\u00e9";
@@ -146,7 +150,7 @@ public sealed class MainFormTests : IDisposable
         if (mode == "Key") Type(command, '\u00ff');
         Type(command, '\r');
         Pump(() => Received.EndsWith("\r\n"));
-        Assert.Equal((echo ? "\xff\xfd\x01" : "") + expected, Received);
+        Assert.Equal(expected, Received);
         Assert.Equal("", command.Text);
         opened.Close();
         Assert.Contains("[stop]", Spoken());
@@ -192,6 +196,8 @@ public sealed class MainFormTests : IDisposable
 
     public void Dispose()
     {
+        // No question is left open when a test fails.
+        settings!.ConfirmClose = false;
         if (window is { IsDisposed: false }) window.Close();
         server?.Close();
         listener.Stop();
