@@ -81,7 +81,7 @@ public sealed class Cp437Fallback : DecoderFallback {
 	public override DecoderFallbackBuffer CreateFallbackBuffer() => new Buffer(this);
 
 	private sealed class Buffer : DecoderFallbackBuffer {
-		private readonly Cp437Fallback br;
+		private readonly Cp437Fallback owner;
 		/// <summary>
 		/// Holds the characters for the current invalid run. Fallback overwrites it and resets the
 		/// position each time.
@@ -89,10 +89,10 @@ public sealed class Cp437Fallback : DecoderFallback {
 		private string chars;
 		private int position;
 
-		public Buffer(Cp437Fallback owner) { br = owner; chars = ""; }
+		public Buffer(Cp437Fallback owner) { this.owner = owner; chars = ""; }
 
 		public override bool Fallback(byte[] bytesUnknown, int index) {
-			br.Used = true;
+			owner.Used = true;
 			// CP437 is single-byte, so each undecodable byte becomes exactly one character. Three
 			// bad bytes give three characters.
 			chars = Cp437.GetString(bytesUnknown);
