@@ -1,5 +1,3 @@
-using System.Net.Sockets;
-
 namespace AccessibleTelnet;
 
 /// <summary>Command line options.</summary>
